@@ -42,6 +42,11 @@ namespace LCARS_Terminal
 
         private string name;
 
+        /// <summary>
+        /// Where a node's next pointer lies, to walk siblings without marshalling each whole node.
+        /// </summary>
+        private static readonly int nextOffset = (int)Marshal.OffsetOf(typeof(libxml.xmlNode), "next");
+
         private XML parent;
 
         /// <summary>
@@ -305,10 +310,9 @@ namespace LCARS_Terminal
                 attrPtr = attr.next;
             }
             var children = new List<IntPtr>();
-            for (var childPtr = node.children; childPtr != IntPtr.Zero;)
+            for (var childPtr = node.children; childPtr != IntPtr.Zero; childPtr = Marshal.ReadIntPtr(childPtr, nextOffset))
             {
                 children.Add(childPtr);
-                childPtr = ((libxml.xmlNode)Marshal.PtrToStructure(childPtr, typeof(libxml.xmlNode))).next;
             }
             elements = new List<XML>();
             for (var index = 0; index < children.Count; index++)
