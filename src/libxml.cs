@@ -11,75 +11,75 @@ namespace LCARS_Terminal
         /// Both length arguments are in-out: on entry they hold buffer sizes in bytes, on return
         /// the counts actually written and consumed.
         /// </summary>
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern int isolat1ToUTF8(IntPtr outStr, ref int outlen, IntPtr inStr, ref int inlen);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern int UTF8Toisolat1(IntPtr outStr, ref int outlen, IntPtr inStr, ref int inlen);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlAddChild(IntPtr parent, IntPtr cur);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlDocGetRootElement(IntPtr doc);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlDocSetRootElement(IntPtr doc, IntPtr root);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern void xmlFreeDoc(IntPtr doc);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlGetLastError();
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern int xmlIsBlankNode(IntPtr node);
 
         /// <summary>
         /// len is a byte count of the content, so a UTF-8 buffer length must be passed rather than
         /// a character count.
         /// </summary>
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewCDataBlock(IntPtr doc, IntPtr content, int len);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewChild(IntPtr parent, IntPtr ns, IntPtr name, IntPtr content);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewComment(IntPtr content);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewDoc(IntPtr version);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewNode(IntPtr ns, IntPtr name);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewPI(IntPtr name, IntPtr content);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewProp(IntPtr node, IntPtr name, IntPtr value);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlNewText(IntPtr content);
 
         /// <summary>
         /// All string arguments to these imports are IntPtr, so callers must pass native,
         /// null-terminated buffers and free them afterwards themselves.
         /// </summary>
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern IntPtr xmlParseFile(IntPtr filename);
 
         /// <summary>
         /// format is passed as an int flag; nonzero requests indented output.
         /// </summary>
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern int xmlSaveFormatFile(IntPtr filename, IntPtr doc, int format);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern int xmlSaveFormatFileEnc(IntPtr filename, IntPtr doc, IntPtr encoding, int format);
 
-        [DllImport("libxml2.dll")]
+        [DllImport(libxmlpath)]
         public static extern int xmlStrlen(IntPtr str);
 
         /// <summary>
