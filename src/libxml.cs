@@ -90,15 +90,11 @@ namespace LCARS_Terminal
         internal static extern IntPtr LoadLibrary(string lpszLib);
 
         /// <summary>
-        /// CharSet.None marshals procName as ANSI, which matches how GetProcAddress takes export
+        /// procName is marshalled as ANSI by default, which matches how GetProcAddress takes export
         /// names.
         /// </summary>
-        [DllImport("kernel32.dll",
-            CharSet = CharSet.None,
-            ExactSpelling = false,
-            SetLastError = true)]
-        internal static extern IntPtr GetProcAddress(IntPtr hModule,
-            string procName);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern IntPtr GetProcAddress(IntPtr hModule, string procName);
 
         /// <summary>
         /// Field order and widths must match the native attribute struct exactly, since marshalling
