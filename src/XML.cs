@@ -78,9 +78,7 @@ namespace LCARS_Terminal
             {
                 var keys = new string[AttributeCount];
                 attributes.Keys.CopyTo(keys, 0);
-                var list = new List<string>();
-                list.AddRange(keys);
-                return list;
+                return new List<string>(keys);
             }
         }
 
