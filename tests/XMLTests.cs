@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using LCARS_Terminal;
 using Xunit;
@@ -96,20 +97,20 @@ namespace XMLTests
         public void SaveWritesEachEncoding()
         {
             var root = Load("in.xml");
-            var encodings = new[]
+            var encodingNames = new Dictionary<XML.Encoding, string>
             {
-                Tuple.Create(XML.Encoding.Utf8, "UTF-8", System.Text.Encoding.UTF8),
-                Tuple.Create(XML.Encoding.Utf16, "UTF-16", System.Text.Encoding.Unicode),
-                Tuple.Create(XML.Encoding.IsoLatin1, "ISO-8859-1", System.Text.Encoding.GetEncoding(28591))
+                { XML.Encoding.Utf8, "UTF-8" },
+                { XML.Encoding.Utf16, "UTF-16" },
+                { XML.Encoding.IsoLatin1, "ISO-8859-1" }
             };
-            foreach (var encoding in encodings)
+            foreach (var encoding in encodingNames)
             {
-                var path = Path.Combine(folder, encoding.Item2 + ".xml");
-                root.Save(path, encoding.Item1);
-                var written = File.ReadAllText(path, encoding.Item3);
-                Assert.Contains("encoding=\"" + encoding.Item2 + "\"", written);
+                var path = Path.Combine(folder, encoding.Value + ".xml");
+                root.Save(path, encoding.Key);
+                var written = File.ReadAllText(path, System.Text.Encoding.GetEncoding(encoding.Value));
+                Assert.Contains("encoding=\"" + encoding.Value + "\"", written);
                 Assert.Contains("Café é", written);
-                Assert.Equal("Café é", Load(encoding.Item2 + ".xml").GetElement(2).GetElement(0).Text);
+                Assert.Equal("Café é", Load(encoding.Value + ".xml").GetElement(2).GetElement(0).Text);
             }
         }
 
