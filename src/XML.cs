@@ -45,7 +45,7 @@ namespace LCARS_Terminal
         /// <summary>
         /// Where a node's next pointer lies, to walk siblings without marshalling each whole node.
         /// </summary>
-        private static readonly int nextOffset = (int)Marshal.OffsetOf(typeof(libxml.xmlNode), "next");
+        private static readonly int nextOffset = (int)Marshal.OffsetOf<libxml.xmlNode>("next");
 
         private XML parent;
 
@@ -204,7 +204,7 @@ namespace LCARS_Terminal
 
         private static Exception LastError()
         {
-            var error = (libxml.xmlError)Marshal.PtrToStructure(libxml.xmlGetLastError(), typeof(libxml.xmlError));
+            var error = Marshal.PtrToStructure<libxml.xmlError>(libxml.xmlGetLastError());
             return new Exception(FromNative(error.message));
         }
 
@@ -266,7 +266,7 @@ namespace LCARS_Terminal
         /// </summary>
         private bool Read(IntPtr nodePtr, bool root)
         {
-            var node = (libxml.xmlNode)Marshal.PtrToStructure(nodePtr, typeof(libxml.xmlNode));
+            var node = Marshal.PtrToStructure<libxml.xmlNode>(nodePtr);
             switch (node.type)
             {
                 case libxml.xmlElementType.XML_ELEMENT_NODE:
@@ -296,11 +296,11 @@ namespace LCARS_Terminal
             attributes = new Hashtable();
             for (var attrPtr = node.properties; attrPtr != IntPtr.Zero;)
             {
-                var attr = (libxml.xmlAttr)Marshal.PtrToStructure(attrPtr, typeof(libxml.xmlAttr));
+                var attr = Marshal.PtrToStructure<libxml.xmlAttr>(attrPtr);
                 var value = new System.Text.StringBuilder();
                 for (var valuePtr = attr.children; valuePtr != IntPtr.Zero;)
                 {
-                    var valueNode = (libxml.xmlNode)Marshal.PtrToStructure(valuePtr, typeof(libxml.xmlNode));
+                    var valueNode = Marshal.PtrToStructure<libxml.xmlNode>(valuePtr);
                     value.Append(FromNative(valueNode.content));
                     valuePtr = valueNode.next;
                 }
